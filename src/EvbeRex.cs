@@ -125,8 +125,8 @@ namespace Renvenia.IntegrationPlugIn
 
         protected override void WndProc(ref Message msg)
         {
-            // Only messages addressed to this form are inspected. All messages still reach
-            // base.WndProc below.
+            // Only messages addressed to this form are inspected. A handled WM_COPYDATA returns
+            // here, since base.WndProc would overwrite its result; all other messages reach it.
             if (msg.HWnd == this.Handle)
             {
                 if (msg.Msg == WM_COPYDATA)
@@ -141,7 +141,7 @@ namespace Renvenia.IntegrationPlugIn
                         //new codesys v3.5.10.0+
                         this.HandleCopyDataMsgNew(ref msg);
                     }
-
+                    return;
                 }
             }
             base.WndProc(ref msg);
@@ -571,9 +571,9 @@ namespace Renvenia.IntegrationPlugIn
                                                     if (con.ConnectorRole == ConnectorRole.Child)
                                                     {
                                                         //fix for alwaysmapping set in xml for alwaysmapping parameters
-                                                        if (con.HostParameterSet is IParameterSet4 && _removedModules[modID] is IParameterSet4)
+                                                        if (con.HostParameterSet is IParameterSet4 && _removedModules[modID].HostParameterSet is IParameterSet4)
                                                         {
-                                                            ((IParameterSet4)con.HostParameterSet).AlwaysMapping = ((IParameterSet4)_removedModules[modID]).AlwaysMapping;
+                                                            ((IParameterSet4)con.HostParameterSet).AlwaysMapping = ((IParameterSet4)_removedModules[modID].HostParameterSet).AlwaysMapping;
                                                         }
 
                                                         foreach (IParameter6 outputParam in con.HostParameterSet)
@@ -1202,9 +1202,9 @@ namespace Renvenia.IntegrationPlugIn
                                                     if (con.ConnectorRole == ConnectorRole.Child)
                                                     {
                                                         //fix for alwaysmapping set in xml for alwaysmapping parameters
-                                                        if (con.HostParameterSet is IParameterSet4 && _removedModules[modID] is IParameterSet4)
+                                                        if (con.HostParameterSet is IParameterSet4 && _removedModules[modID].HostParameterSet is IParameterSet4)
                                                         {
-                                                            ((IParameterSet4)con.HostParameterSet).AlwaysMapping = ((IParameterSet4)_removedModules[modID]).AlwaysMapping;
+                                                            ((IParameterSet4)con.HostParameterSet).AlwaysMapping = ((IParameterSet4)_removedModules[modID].HostParameterSet).AlwaysMapping;
                                                         }
 
                                                         foreach (IParameter6 outputParam in con.HostParameterSet)
