@@ -189,6 +189,15 @@ namespace _3S.CoDeSys.Core
         public bool IsToModify { get; private set; }
         public Type ObjectType { get { return Object.GetType(); } }
         public Type[] EmbeddedObjectTypes { get { return new Type[0]; } }
+
+        /// <summary>Two meta objects of the same object are equal, as the host hands out new ones on every call.</summary>
+        public override bool Equals(object obj)
+        {
+            MetaObject other = obj as MetaObject;
+            return other != null && other.ProjectHandle == ProjectHandle && other.ObjectGuid == ObjectGuid;
+        }
+
+        public override int GetHashCode() { return ObjectGuid.GetHashCode() ^ ProjectHandle; }
     }
 
     internal class StructuredView : IStructuredView5
