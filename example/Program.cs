@@ -10,7 +10,7 @@ using _3S.CoDeSys.Core.Components;
 /// installed versions) of its first argument, sends each further argument to the plug-in's window
 /// as WM_COPYDATA, prints the answer, then closes the frame as a user exiting would.
 /// </summary>
-internal static class Program
+public static class Program
 {
     private const int WM_COPYDATA = 0x4A;
 
@@ -43,7 +43,7 @@ internal static class Program
     }
 
     /// <summary>Delivers the command string as the OS delivers WM_COPYDATA: UTF-16 text in unmanaged memory.</summary>
-    private static long Send(Form target, IntPtr sender, string stCommand)
+    public static long Send(Form target, IntPtr sender, string stCommand)
     {
         byte[] text = Encoding.Unicode.GetBytes(stCommand);
         IntPtr data = Marshal.AllocHGlobal(Math.Max(text.Length, 1));

@@ -83,6 +83,7 @@ namespace _3S.CoDeSys.Core.Components
         public InstanceFactory InstanceFactory { get; private set; } = new InstanceFactory();
         public Profile ActiveProfile { get; private set; }
         public event EventHandler AllSystemInstancesCreated;
+        internal Version HostVersion { get; private set; }
 
         public object CreateInstance(Guid typeGuid)
         {
@@ -102,6 +103,7 @@ namespace _3S.CoDeSys.Core.Components
             ActiveProfile = new Profile(PlugInCache.InstalledVersions.Length == 1
                 ? (VersionConstraint)new ExactVersionConstraint(PlugInCache.InstalledVersions[0])
                 : new NewestVersionConstraint());
+            HostVersion = ActiveProfile.GetVersionConstraint(Guid.Empty).FindVersionFast(PlugInCache.InstalledVersions);
             PlugInCache.Scan(AppDomain.CurrentDomain.BaseDirectory);
             foreach (Type type in PlugInCache.Types.Values.ToList())
             {

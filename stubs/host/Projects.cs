@@ -12,6 +12,7 @@ using _3S.CoDeSys.Core.Online;
 using _3S.CoDeSys.Core.SystemInstances;
 using _3S.CoDeSys.Core.Views;
 using _3S.CoDeSys.PlcLogicObject;
+using _3S.CoDeSys.VersionCompatibilityManager;
 using _3S.CoDeSys.VisualObject;
 
 namespace _3S.CoDeSys.Core
@@ -33,10 +34,25 @@ namespace _3S.CoDeSys.Core
             return project;
         }
 
+        /// <summary>
+        /// Opens a project file. A project of another host version is converted to this one: at once
+        /// in the conversion mode of the version selection, else when the user agrees.
+        /// </summary>
         internal Project Open(string stPath)
         {
             Project project = new Project(_nNextHandle++, System.IO.Path.GetFullPath(stPath));
             _projects.Add(project);
+            Version hostVersion = ComponentManager.Singleton.HostVersion;
+            if (project.Version != null && project.Version != hostVersion)
+            {
+                IVersionCompatibilityManager manager = (IVersionCompatibilityManager)ComponentManager.Singleton.InstanceFactory.GetSystemInstance(typeof(IVersionCompatibilityManager).FullName);
+                if (manager.VersionSelectionMode == VersionSelectionMode.Conversion || Engine.MessageService.Prompt(
+                    string.Format("Convert the project from version {0} to {1}?", project.Version, hostVersion), PromptChoice.YesNo, PromptResult.Yes) == PromptResult.Yes)
+                {
+                    project.Version = hostVersion;
+                    project.Dirty = true;
+                }
+            }
             return project;
         }
 
@@ -51,6 +67,7 @@ namespace _3S.CoDeSys.Core
         internal readonly UndoManager UndoManager = new UndoManager();
         internal bool LoadFinished;
         internal Exception CloseRefusal;
+        internal Version Version;
 
         internal Project(int nHandle, string stPath)
         {
@@ -60,6 +77,8 @@ namespace _3S.CoDeSys.Core
             document.Load(stPath);
             if (document.DocumentElement.Name != "project")
                 throw new FormatException(stPath + " is no project file");
+            if (document.DocumentElement.HasAttribute("version"))
+                Version = new Version(document.DocumentElement.GetAttribute("version"));
             foreach (XmlElement element in document.DocumentElement.SelectNodes("object"))
             {
                 Objects.Add(new ObjectEntry
@@ -103,6 +122,8 @@ namespace _3S.CoDeSys.Core
         {
             XmlDocument document = new XmlDocument();
             document.AppendChild(document.CreateElement("project"));
+            if (Version != null)
+                document.DocumentElement.SetAttribute("version", Version.ToString());
             foreach (ObjectEntry entry in Objects)
                 document.DocumentElement.AppendChild(entry.ToXml(document));
             return document;
