@@ -4,8 +4,9 @@ set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build tests/Tests.csproj -nologo -v q
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
+rm -f bin/results.xml
 status=0
-xvfb-run -a mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" bin/Renvenia.IntegrationPlugIn.Tests.dll -xml bin/results.xml "$@" || status=$?
+xvfb-run -a mono --debug "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" bin/Renvenia.IntegrationPlugIn.Tests.dll -noshadow -xml bin/results.xml "$@" || status=$?
 python3 - <<'PY'
 import xml.etree.ElementTree as ET
 a = ET.parse('bin/results.xml').getroot().find('assembly')

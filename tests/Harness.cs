@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using System.Xml;
 using _3S.CoDeSys.Core;
 using _3S.CoDeSys.Core.Components;
+using _3S.CoDeSys.Core.SystemInstances;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -142,6 +143,28 @@ w := Other.App.v;</object>
         internal static void Run(Action action)
         {
             Frame.Invoke(action);
+        }
+
+        internal static EvbeRex PlugIn { get { Start(); return (EvbeRex)s_plugIn; } }
+
+        /// <summary>Runs a command through the host's command manager; returns the exception it raised.</summary>
+        internal static Exception Execute(Guid commandGuid, string[] arguments)
+        {
+            Exception raised = null;
+            EventHandler<CommandExceptionEventArgs> handler = (sender, e) => { raised = e.Exception; e.SuppressMessage(); };
+            Run(() =>
+            {
+                Engine.CommandManager.CommandRaisedException += handler;
+                try
+                {
+                    Engine.CommandManager.ExecuteCommand(commandGuid, arguments);
+                }
+                finally
+                {
+                    Engine.CommandManager.CommandRaisedException -= handler;
+                }
+            });
+            return raised;
         }
 
         /// <summary>Sends a command string to the plug-in's window as WM_COPYDATA; returns its answer.</summary>

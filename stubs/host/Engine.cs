@@ -207,23 +207,27 @@ namespace _3S.CoDeSys.Core
                 category.DropDownItems.Add(item);
                 command.AddedToUI();
             }
+            foreach (ToolStripMenuItem top in menu.Items)
+                top.DropDownOpening += OnMenuOpening;
             MainMenuStrip = menu;
             Controls.Add(menu);
             Shown += (sender, e) => Engine.RaiseUIReady();
         }
 
+        /// <summary>A command's menu item; it is enabled as the command says whenever its menu opens.</summary>
         private static ToolStripMenuItem MenuItem(string stText, Guid commandGuid, Func<bool> enabled, Func<string[]> arguments = null)
         {
             ToolStripMenuItem item = new ToolStripMenuItem(stText);
             item.Click += (sender, e) => Engine.CommandManager.ExecuteCommand(commandGuid, arguments == null ? new string[0] : arguments());
-            item.OwnerChanged += (sender, e) =>
-            {
-                ToolStripMenuItem owner = item.OwnerItem as ToolStripMenuItem;
-                if (owner != null)
-                    owner.DropDownOpening += (s, a) => item.Enabled = enabled();
-            };
+            item.Tag = enabled;
             item.Enabled = enabled();
             return item;
+        }
+
+        private static void OnMenuOpening(object sender, EventArgs e)
+        {
+            foreach (ToolStripItem item in ((ToolStripMenuItem)sender).DropDownItems)
+                item.Enabled = ((Func<bool>)item.Tag)();
         }
 
         /// <summary>
