@@ -136,8 +136,7 @@ namespace _3S.CoDeSys.Core.Components
     [AttributeUsage(AttributeTargets.Class)]
     public class StorageVersionAttribute : Attribute
     {
-        public StorageVersionAttribute(string stVersion) { Version = new Version(stVersion); }
-        public Version Version { get; private set; }
+        public StorageVersionAttribute(string stVersion) { }
     }
 
     public interface IGenericInterfaceExtensionProvider
@@ -181,22 +180,17 @@ namespace _3S.CoDeSys.Core.Commands
     public interface ICommandCategory
     {
         string Text { get; }
-        string Description { get; }
     }
 
     public interface ICommand
     {
         Guid Category { get; }
         string Name { get; }
-        string Description { get; }
         string ToolTipText { get; }
         Icon SmallIcon { get; }
-        Icon LargeIcon { get; }
         bool Enabled { get; }
-        string[] BatchCommand { get; }
         void ExecuteBatch(string[] arguments);
         void AddedToUI();
-        void RemovedFromUI();
     }
 
     public interface IStandardCommand : ICommand
@@ -351,10 +345,7 @@ namespace _3S.CoDeSys.Core.Views
         IEditorViewFactory GetEditorViewFactory(Guid factoryGuid);
     }
 
-    public interface IStructuredView
-    {
-        Guid ViewGuid { get; }
-    }
+    public interface IStructuredView { }
 
     public interface IStructuredView5 : IStructuredView
     {
@@ -380,7 +371,6 @@ namespace _3S.CoDeSys.Core.Device
     /// <summary>An installed device description.</summary>
     public interface IDeviceDescription
     {
-        IDeviceIdentification DeviceIdentification { get; }
         string Name { get; }
         DeviceObject.IParameterSet DeviceParameterSet { get; }
     }
@@ -411,8 +401,6 @@ namespace _3S.CoDeSys.DeviceObject
 
     public interface IStringRef
     {
-        string Namespace { get; }
-        string Identifier { get; }
         string Default { get; }
     }
 
@@ -533,15 +521,9 @@ namespace _3S.CoDeSys.Core.Online
 
 namespace _3S.CoDeSys.Core.LanguageModel
 {
-    public interface ICompileContext
-    {
-        Guid ApplicationGuid { get; }
-    }
+    public interface ICompileContext { }
 
-    public interface IPreCompileContext
-    {
-        Guid ApplicationGuid { get; }
-    }
+    public interface IPreCompileContext { }
 }
 
 namespace _3S.CoDeSys.VisualObject
@@ -592,7 +574,6 @@ namespace _3S.CoDeSys.ProjectArchive
 
     public interface IProjectArchiveCategory
     {
-        string Name { get; }
         bool SelectByDefault { get; }
         IEnumerable<string> GetArchiveItemIds(int nProjectHandle);
         byte[] ReadItem(int nProjectHandle, string stId);
@@ -621,7 +602,7 @@ namespace _3S.CoDeSys.ProjectArchive
 
 namespace _3S.CoDeSys.Core.Options
 {
-    public enum OptionRoot { User, Machine }
+    public enum OptionRoot { User }
 
     public interface IOptionKey
     {

@@ -160,7 +160,6 @@ namespace _3S.CoDeSys.Core
     [TypeGuid("{A1F0C7E2-5B6D-4E8F-9A0B-1C2D3E4F5061}")]
     public class DeviceDescriptionArchiveCategory : IProjectArchiveCategory
     {
-        public string Name { get { return "Referenced devices"; } }
         public bool SelectByDefault { get { return true; } }
 
         public IEnumerable<string> GetArchiveItemIds(int nProjectHandle)
@@ -184,7 +183,6 @@ namespace _3S.CoDeSys.Core
     [TypeGuid("{A1F0C7E2-5B6D-4E8F-9A0B-1C2D3E4F5062}")]
     public class DownloadInformationArchiveCategory : IProjectArchiveCategory
     {
-        public string Name { get { return "Download information"; } }
         public bool SelectByDefault { get { return false; } }
 
         public IEnumerable<string> GetArchiveItemIds(int nProjectHandle)

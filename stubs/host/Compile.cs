@@ -14,7 +14,6 @@ namespace _3S.CoDeSys.Core
 {
     internal class CompileContext : ICompileContext, IPreCompileContext
     {
-        public Guid ApplicationGuid { get; internal set; }
         internal string Code;
     }
 
@@ -70,7 +69,7 @@ namespace _3S.CoDeSys.Core.SystemInstances
             string code = CurrentCode(applicationGuid);
             if (code == null)
                 return false;
-            s_compiled[applicationGuid] = new CompileContext { ApplicationGuid = applicationGuid, Code = code };
+            s_compiled[applicationGuid] = new CompileContext { Code = code };
             return true;
         }
 
@@ -82,7 +81,7 @@ namespace _3S.CoDeSys.Core.SystemInstances
 
         public static IPreCompileContext GetPrecompileContext(Guid applicationGuid)
         {
-            return CurrentCode(applicationGuid) == null ? null : new CompileContext { ApplicationGuid = applicationGuid };
+            return CurrentCode(applicationGuid) == null ? null : new CompileContext();
         }
 
         /// <summary>Up to date while the generated code equals the application's current code.</summary>

@@ -51,8 +51,6 @@ namespace _3S.CoDeSys.Core
 
     internal class StringRef : IStringRef
     {
-        public string Namespace { get; internal set; }
-        public string Identifier { get; internal set; }
         public string Default { get; internal set; }
     }
 
@@ -60,7 +58,7 @@ namespace _3S.CoDeSys.Core
     {
         public IStringRef CreateStringRef(string stNamespace, string stIdentifier, string stDefault)
         {
-            return new StringRef { Namespace = stNamespace, Identifier = stIdentifier, Default = stDefault };
+            return new StringRef { Default = stDefault };
         }
     }
 
@@ -265,7 +263,6 @@ namespace _3S.CoDeSys.Core
         internal Dictionary<string, string> Settings;
         internal byte[] Content;
 
-        public IDeviceIdentification DeviceIdentification { get { return Identification; } }
         public string Name { get; internal set; }
         public IParameterSet DeviceParameterSet { get { return Parameters; } }
 

@@ -225,9 +225,7 @@ namespace _3S.CoDeSys.Core
     {
         private readonly Project _project;
 
-        internal StructuredView(Project project, Guid viewGuid) { _project = project; ViewGuid = viewGuid; }
-
-        public Guid ViewGuid { get; private set; }
+        internal StructuredView(Project project) { _project = project; }
 
         public Guid[] GetNode(Guid objectGuid)
         {
@@ -440,7 +438,7 @@ namespace _3S.CoDeSys.Core.SystemInstances
                 ObjectRemoved(null, new ObjectRemovedEventArgs(removed));
         }
 
-        public static IStructuredView GetStructuredView(int nProjectHandle, Guid viewGuid) { return new StructuredView(Get(nProjectHandle), viewGuid); }
+        public static IStructuredView GetStructuredView(int nProjectHandle, Guid viewGuid) { return new StructuredView(Get(nProjectHandle)); }
 
         public static IUndoManager GetUndoManager(int nProjectHandle) { return Get(nProjectHandle).UndoManager; }
 
