@@ -380,8 +380,7 @@ namespace _3S.CoDeSys.Core.SystemInstances
 
         public static IMetaObjectStub GetMetaObjectStub(int nProjectHandle, Guid objectGuid)
         {
-            Project project = Get(nProjectHandle);
-            return new MetaObject(project, project.Get(objectGuid), false);
+            return (MetaObject)GetObjectToRead(nProjectHandle, objectGuid);
         }
 
         public static IMetaObject GetObjectToRead(int nProjectHandle, Guid objectGuid)
