@@ -17,7 +17,7 @@ public static class Program
     [StructLayout(LayoutKind.Sequential)]
     private struct CopyDataStruct
     {
-        public Int32 dwData;
+        public IntPtr dwData;
         public Int32 cbData;
         public IntPtr data;
     }

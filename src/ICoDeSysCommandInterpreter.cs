@@ -44,7 +44,7 @@ namespace Renvenia.IntegrationPlugIn
 		/// <summary>
 		/// Data sent over WM_COPYDATA.
 		/// </summary>
-		public Int32 dwData;
+		public IntPtr dwData;
 
 		/// <summary>
 		/// Size of transferred data.
@@ -52,8 +52,8 @@ namespace Renvenia.IntegrationPlugIn
 		public Int32 cbData;
 
 		/// <summary>
-		/// Pointer to the cbData bytes being sent; the field order and Int32 sizes set the layout
-		/// the message receiver reads.
+		/// Pointer to the cbData bytes being sent; the field order and sizes (dwData pointer-sized, as
+		/// the OS lays out COPYDATASTRUCT) set the layout the message receiver reads.
 		/// </summary>
 		public IntPtr data;
 	}
