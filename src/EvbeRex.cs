@@ -506,6 +506,9 @@ namespace Renvenia.IntegrationPlugIn
                                         }
                                         catch
                                         {
+                                            SystemInstances.ObjectMgr.ObjectAdded -= new ObjectEventHandler(OnObjectAdded);
+                                            SystemInstances.ObjectMgr.ObjectRemoved -= new ObjectRemovedEventHandler(OnObjectRemoved);
+
                                             logString.AppendLine("Error: Update application name failed -> return ERROR_UPDATEAPPNAME");
                                             msg.Result = new IntPtr(18);
                                             return;
@@ -635,6 +638,8 @@ namespace Renvenia.IntegrationPlugIn
                         }
                         catch (Exception ex)
                         {
+                            _bInUpdateDevice = false;
+
                             SystemInstances.ObjectMgr.ObjectAdded -= new ObjectEventHandler(OnObjectAdded);
                             SystemInstances.ObjectMgr.ObjectRemoved -= new ObjectRemovedEventHandler(OnObjectRemoved);
 
@@ -1137,6 +1142,9 @@ namespace Renvenia.IntegrationPlugIn
                                         }
                                         catch
                                         {
+                                            SystemInstances.ObjectMgr.ObjectAdded -= new ObjectEventHandler(OnObjectAdded);
+                                            SystemInstances.ObjectMgr.ObjectRemoved -= new ObjectRemovedEventHandler(OnObjectRemoved);
+
                                             logString.AppendLine("Error: Update application name failed -> return ERROR_UPDATEAPPNAME");
                                             msg.Result = new IntPtr(18);
                                             return;
@@ -1266,6 +1274,8 @@ namespace Renvenia.IntegrationPlugIn
                         }
                         catch (Exception ex)
                         {
+                            _bInUpdateDevice = false;
+
                             SystemInstances.ObjectMgr.ObjectAdded -= new ObjectEventHandler(OnObjectAdded);
                             SystemInstances.ObjectMgr.ObjectRemoved -= new ObjectRemovedEventHandler(OnObjectRemoved);
 

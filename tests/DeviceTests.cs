@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Text.RegularExpressions;
 using System.Xml;
 using _3S.CoDeSys.Core.Objects;
 using _3S.CoDeSys.Core.SystemInstances;
@@ -51,17 +50,20 @@ namespace Renvenia.IntegrationPlugIn.Tests
         }
 
         [Fact]
-        public void UpdateDevice_Failures_AnswerTheirCodes()
+        public void UpdateDevice_Failures_AnswerTheirCodesAndLeaveNoUpdateRunning()
         {
             Files files = new Files();
-            string project = files.Project("p.project");
+            string project = files.Project("p.project", stMore: @"<object guid=""00000000-0000-0000-0000-000000000060"" parent=""00000000-0000-0000-0000-000000000003"" name=""Taken"" type=""text""/>");
             string twoM1 = @"<module moduleid=""M1"" name=""A""/><module moduleid=""M1"" name=""B""/>";
+            Func<string, long> update = stDescription => InProcessHost.Send("project=" + project + "|destfolder=" + files["out"] + "|devdesc=" + stDescription);
 
-            string output = Example.Run(files, "3.5.16",
-                "project=" + project + "|destfolder=" + files["out"] + "|devdesc=" + files.Write("nothing.xml", "<catalog/>"),
-                "project=" + project + "|destfolder=" + files["out"] + "|devdesc=" + files.Description("twice.xml", stModules: twoM1));
-
-            Assert.Equal(new[] { "4", "5" }, Regex.Matches(output, @" -> (\d+)").Cast<Match>().Select(m => m.Groups[1].Value));
+            Assert.Equal(4, update(files.Write("nothing.xml", "<catalog/>")));
+            Assert.Equal(5, update(files.Description("twice.xml", stModules: twoM1)));
+            Assert.False(InProcessHost.Run(() => new UpdateParameterFactory().GetMatch(null, null)));
+            // The fixed application name is taken by another object under the PLC logic, so the rename fails.
+            Assert.Equal(18, update(files.Description("taken.xml", stFixedAppName: "Taken")));
+            Assert.Equal(1, update(files.Description("d.xml")));
+            Assert.NotNull(files.Object("p.project", "PLC_App"));
         }
 
         [Fact]

@@ -408,7 +408,10 @@ namespace _3S.CoDeSys.Core.SystemInstances
         public static void RenameObject(int nProjectHandle, Guid objectGuid, string stNewName)
         {
             Project project = Get(nProjectHandle);
-            project.Get(objectGuid).Name = stNewName;
+            ObjectEntry entry = project.Get(objectGuid);
+            if (project.Objects.Any(o => o != entry && o.Parent == entry.Parent && string.Equals(o.Name, stNewName, StringComparison.OrdinalIgnoreCase)))
+                throw new InvalidOperationException("An object named " + stNewName + " already exists here.");
+            entry.Name = stNewName;
             project.Dirty = true;
         }
 
