@@ -227,6 +227,9 @@ namespace Renvenia.IntegrationPlugIn
                             break;
                     }
                 }
+
+                if (bBootApplicationAlreadyExported)
+                    break;
             }
 
             // wait a little

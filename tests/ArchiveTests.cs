@@ -44,7 +44,7 @@ namespace Renvenia.IntegrationPlugIn.Tests
         }
 
         [Fact]
-        public void ExportFromTheMenu_WritesBootFilesOfTheMatchingDevicesAndTheArchive()
+        public void ExportFromTheMenu_WritesTheBootFilesOfTheFirstMatchingDeviceAndTheArchive()
         {
             Files files = new Files();
             string project = files.Project("p.project", stMore: MORE);
@@ -56,14 +56,15 @@ namespace Renvenia.IntegrationPlugIn.Tests
             InProcessHost.Execute(Common.GUID_FILEOPENCOMMAND, new[] { project });
             Assert.False(enabled());
 
-            // The Drive device matches the description installed by the message, Controller the customer prefix.
+            // The Drive device matches the description installed by the message, Controller the customer prefix;
+            // only Controller's application is exported, with the child application built with it.
             Assert.Equal(1, InProcessHost.Send("project=" + project + "|destfolder=" + files["out"] + "|devdesc=" + files.Description("drive.xml", "4711 0001", "")));
             Assert.True(enabled());
             Assert.Equal("Export project archive", export.Text);
             Assert.StartsWith("Writes the boot application files", InProcessHost.Run(() => export.ToolTipText));
             InProcessHost.Run(() => export.PerformClick());
 
-            Assert.Equal(new[] { "App.app", "Child.app", "DriveApp.app", "MainVisu.visu", "p.projectarchive" },
+            Assert.Equal(new[] { "App.app", "Child.app", "MainVisu.visu", "p.projectarchive" },
                 Directory.GetFiles(files["out"]).Select(Path.GetFileName).OrderBy(f => f).ToArray());
             Assert.Empty(Directory.GetDirectories(files["out"]));
             Assert.Contains("x := App.GVL.y;", File.ReadAllText(files["out/App.app"]));
