@@ -409,7 +409,7 @@ namespace _3S.CoDeSys.Core.SystemInstances
         {
             Project project = Get(nProjectHandle);
             ObjectEntry entry = project.Get(objectGuid);
-            if (project.Objects.Any(o => o != entry && o.Parent == entry.Parent && string.Equals(o.Name, stNewName, StringComparison.OrdinalIgnoreCase)))
+            if (project.Objects.Any(o => o != entry && o.Parent == entry.Parent && o.Name == stNewName))
                 throw new InvalidOperationException("An object named " + stNewName + " already exists here.");
             entry.Name = stNewName;
             project.Dirty = true;
