@@ -42,7 +42,7 @@ namespace Renvenia.IntegrationPlugIn
                 case PromptChoice.AbortRetryIgnore:
                     return PromptResult.Cancel;
                 case PromptChoice.RetryCancel:
-                    return PromptResult.Retry;
+                    return PromptResult.Cancel;
                 case PromptChoice.RetryIgnore:
                     return PromptResult.Ignore;
                 default:
@@ -61,7 +61,7 @@ namespace Renvenia.IntegrationPlugIn
                 case PromptChoice.AbortRetryIgnore:
                     return PromptResult.Cancel;
                 case PromptChoice.RetryCancel:
-                    return PromptResult.Retry;
+                    return PromptResult.Cancel;
                 case PromptChoice.RetryIgnore:
                     return PromptResult.Ignore;
                 default:

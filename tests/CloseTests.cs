@@ -98,7 +98,7 @@ namespace Renvenia.IntegrationPlugIn.Tests
                 Tuple.Create(PromptChoice.YesNoCancel, PromptResult.No),
                 Tuple.Create(PromptChoice.OkCancel, PromptResult.Cancel),
                 Tuple.Create(PromptChoice.AbortRetryIgnore, PromptResult.Cancel),
-                Tuple.Create(PromptChoice.RetryCancel, PromptResult.Retry),
+                Tuple.Create(PromptChoice.RetryCancel, PromptResult.Cancel),
                 Tuple.Create(PromptChoice.RetryIgnore, PromptResult.Ignore),
                 Tuple.Create(PromptChoice.Ok, PromptResult.No),
             };
