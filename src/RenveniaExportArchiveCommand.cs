@@ -170,8 +170,13 @@ namespace Renvenia.IntegrationPlugIn
             // save all editors
             Engine.EditorManager.SaveAllEditors(true);
 
+            // A destination that holds the project itself (its own folder by default) is never
+            // emptied, or the project and the files beside it would be lost.
+            string stDestinationPrefix = Path.GetFullPath(stDestinationFolder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            bool bCleanDestination = !Path.GetFullPath(Engine.Projects.PrimaryProject.Path).StartsWith(stDestinationPrefix, StringComparison.OrdinalIgnoreCase);
+
             // clean destination directory
-            if (Directory.Exists(stDestinationFolder))
+            if (bCleanDestination && Directory.Exists(stDestinationFolder))
             {
                 foreach (string file in Directory.GetFiles(stDestinationFolder))
                 {
@@ -335,7 +340,7 @@ namespace Renvenia.IntegrationPlugIn
             else
             {
                 // remove exported application files
-                if (Directory.Exists(stDestinationFolder))
+                if (bCleanDestination && Directory.Exists(stDestinationFolder))
                 {
                     foreach (string file in Directory.GetFiles(stDestinationFolder))
                     {
@@ -488,14 +493,15 @@ namespace Renvenia.IntegrationPlugIn
 
 			try
 			{
-				// The stream is only closed on the success path; after an exception it stays open
-				// until finalisation.
-				FileStream fileStr = new FileStream(stPathName, FileMode.Create);
-				BinaryWriter bw = new BinaryWriter(fileStr);
-				onlineApp.StreamDownloadCommand(bw);
-				bw.Flush();
-				bw.BaseStream.Flush();
-				fileStr.Close();
+				// The stream is closed on every path, so a failed write leaves no open file.
+				using (FileStream fileStr = new FileStream(stPathName, FileMode.Create))
+				{
+					BinaryWriter bw = new BinaryWriter(fileStr);
+					onlineApp.StreamDownloadCommand(bw);
+					bw.Flush();
+					bw.BaseStream.Flush();
+					fileStr.Close();
+				}
 			}
 			catch
 			{

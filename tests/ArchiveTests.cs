@@ -100,6 +100,29 @@ namespace Renvenia.IntegrationPlugIn.Tests
         }
 
         [Fact]
+        public void Export_IntoTheProjectsOwnFolder_KeepsTheProjectAndTheFilesBesideIt()
+        {
+            Files files = new Files();
+            string project = files.Project("p.project");
+            files.Write("docs/notes.txt", "mine");
+            // Without destfolder the export goes into the project's own folder, where the archive can't be written.
+            Directory.CreateDirectory(files["p.projectarchive"]);
+            Assert.Equal(1, InProcessHost.Send("project=" + project));
+            try
+            {
+                Exception raised = InProcessHost.Execute(RenveniaExportArchiveCommand.Guid, new string[0]);
+
+                Assert.StartsWith("The project archive could not be exported: ", raised.Message);
+                Assert.True(File.Exists(project));
+                Assert.Equal("mine", File.ReadAllText(files["docs/notes.txt"]));
+            }
+            finally
+            {
+                Directory.Delete(files["p.projectarchive"]);
+            }
+        }
+
+        [Fact]
         public void ExportBatch_RejectsArguments()
         {
             Assert.IsType<ArgumentNullException>(InProcessHost.Execute(RenveniaExportArchiveCommand.Guid, null));
