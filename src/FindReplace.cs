@@ -363,41 +363,41 @@ namespace Renvenia.IntegrationPlugIn
                 {
                     progress.Finish();
                 }
-            }
 
-            // store the modified objects as one undoable action
-            undoManager = SystemInstances.ObjectMgr.GetUndoManager(SystemInstances.Engine.Projects.PrimaryProject.Handle);
-            // Storing runs after the progress dialog has closed and as one compound action, so a
-            // single undo reverts every stored object. It still runs if the search loop threw.
-            undoManager.BeginCompoundAction(String.Empty);
-            try
-            {
-                if (bStore)
+                // store the modified objects as one undoable action
+                undoManager = SystemInstances.ObjectMgr.GetUndoManager(SystemInstances.Engine.Projects.PrimaryProject.Handle);
+                // Storing runs after the progress dialog has closed and as one compound action, so a
+                // single undo reverts every stored object. It still runs if the search loop threw.
+                undoManager.BeginCompoundAction(String.Empty);
+                try
                 {
-                    progress = SystemInstances.Engine.StartLengthyOperation() as IProgressCallback2;
-                    if (progress != null)
+                    if (bStore)
                     {
-                        progress.Abortable = false;
-                        progress.NextTask(Properties.Resources.StoringReplacements, modifiedObjects.Count, String.Empty);
+                        progress = SystemInstances.Engine.StartLengthyOperation() as IProgressCallback2;
+                        if (progress != null)
+                        {
+                            progress.Abortable = false;
+                            progress.NextTask(Properties.Resources.StoringReplacements, modifiedObjects.Count, String.Empty);
+                        }
+                    }
+                    foreach (KeyValuePair<IMetaObjectStub, IMetaObject> pair in modifiedObjects)
+                    {
+                        IMetaObject mo = pair.Value;
+                        if (progress != null)
+                        {
+                            progress.TaskProgress(mo.Name);
+                        }
+                        SystemInstances.ObjectMgr.SetObject(mo, bStore, null);
                     }
                 }
-                foreach (KeyValuePair<IMetaObjectStub, IMetaObject> pair in modifiedObjects)
+                finally
                 {
-                    IMetaObject mo = pair.Value;
                     if (progress != null)
                     {
-                        progress.TaskProgress(mo.Name);
+                        progress.Finish();
                     }
-                    SystemInstances.ObjectMgr.SetObject(mo, bStore, null);
+                    undoManager.EndCompoundAction();
                 }
-            }
-            finally
-            {
-                if (progress != null)
-                {
-                    progress.Finish();
-                }
-                undoManager.EndCompoundAction();
             }
         }
 
