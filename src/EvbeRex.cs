@@ -192,14 +192,14 @@ namespace Renvenia.IntegrationPlugIn
                 // Projekt im Editor geöffnet 
                 if (SystemInstances.Engine.Projects.PrimaryProject != null)
                 {
-                    // Set to true before closing so that OnProjectClosing does not run the archive
-                    // export for the project being replaced.
-                    this._bArchiveUpToDate = true;
-
                     // A missing flag means save. Convert.ToBoolean accepts only "True" or "False"
                     // in any case; any other text throws and ends in ERROR_FAILED (11) before
                     // anything is closed.
                     bool shouldSaveOpenedProject = (stSaveProject != string.Empty) ? Convert.ToBoolean(stSaveProject) : true;
+
+                    // Set to true before closing so that OnProjectClosing does not run the archive
+                    // export for the project being replaced.
+                    this._bArchiveUpToDate = true;
                     if (shouldSaveOpenedProject)
                     {
                         ProjectHelper.CloseProject(true);
@@ -772,14 +772,14 @@ namespace Renvenia.IntegrationPlugIn
                 // Projekt im Editor geöffnet 
                 if (SystemInstances.Engine.Projects.PrimaryProject != null)
                 {
-                    // Set to true before closing so that OnProjectClosing does not run the archive
-                    // export for the project being replaced.
-                    this._bArchiveUpToDate = true;
-
                     // A missing flag means save. Convert.ToBoolean accepts only "True" or "False"
                     // in any case; any other text throws and ends in ERROR_FAILED (11) before
                     // anything is closed.
                     bool shouldSaveOpenedProject = (stSaveProject != string.Empty) ? Convert.ToBoolean(stSaveProject) : true;
+
+                    // Set to true before closing so that OnProjectClosing does not run the archive
+                    // export for the project being replaced.
+                    this._bArchiveUpToDate = true;
                     if (shouldSaveOpenedProject)
                     {
                         ProjectHelper.CloseProject(true);

@@ -91,6 +91,8 @@ namespace Renvenia.IntegrationPlugIn.Tests
 
             string[] codes = Regex.Matches(output, @" -> (\d+)").Cast<Match>().Select(m => m.Groups[1].Value).ToArray();
             Assert.Equal(new[] { "13", "15", "16", "8", "9", "10", "2", "11", "1", "11" }, codes);
+            // The open project stays open after the last answer and is still exported when the host exits.
+            Assert.True(File.Exists(files["out/p.projectarchive"]));
         }
     }
 }
