@@ -35,11 +35,11 @@ namespace Renvenia.IntegrationPlugIn
         /// <summary>
         /// Register a new Windows message type
         /// </summary>
-        /// <param name="hWnd">Handle of the window</param>
+        /// <param name="stMessage">Name of the message</param>
         [DllImport("User32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         [return: MarshalAs(UnmanagedType.U4)]
         [System.Security.SuppressUnmanagedCodeSecurity()]
-        public static extern UInt32 RegisterWindowMessage([MarshalAs(UnmanagedType.LPTStr)]string hWnd);
+        public static extern UInt32 RegisterWindowMessage([MarshalAs(UnmanagedType.LPTStr)]string stMessage);
 
         [DllImport("User32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         public static extern IntPtr SendMessage(IntPtr hwnd, uint Msg, IntPtr wParam, IntPtr lParam);
@@ -49,7 +49,7 @@ namespace Renvenia.IntegrationPlugIn
         #endregion
 
         #region Module methods
-        private Timer s_closeTimer;
+        private Timer _closeTimer;
         private IDeviceIdentification _deviceId;
         private bool _bArchiveUpToDate;
         private bool _bInUpdateDevice;
@@ -155,9 +155,7 @@ namespace Renvenia.IntegrationPlugIn
             try
             {
                 // Extract string from message
-                CopyDataStruct st = new CopyDataStruct();
-                Type t = st.GetType();
-                st = (CopyDataStruct)msg.GetLParam(t);
+                CopyDataStruct st = (CopyDataStruct)msg.GetLParam(typeof(CopyDataStruct));
                 // cbData is a byte count of UTF-16 text, so 20 bytes give 10 characters. The
                 // command string is split at '|' into prefixed entries.
                 byte[] strbyte = new byte[st.cbData];
@@ -171,7 +169,7 @@ namespace Renvenia.IntegrationPlugIn
                 if (stCmd == null || stCmd == string.Empty)
                 {
                     logString.AppendLine("Error: CopyData is not valid -> return ERROR_INVALIDCOMMAND_STRINGEMPTY");
-                    msg.Result = new IntPtr(13);
+                    msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_INVALIDCOMMAND_STRINGEMPTY);
                     return;
                 }
 
@@ -179,7 +177,7 @@ namespace Renvenia.IntegrationPlugIn
                 if (astCommands.Length == 0)
                 {
                     logString.AppendLine("Error: Invalid CopyData length -> return ERROR_INVALIDCOMMAND_LENGTH");
-                    msg.Result = new IntPtr(14);
+                    msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_INVALIDCOMMAND_LENGTH);
                     return;
                 }
 
@@ -215,7 +213,7 @@ namespace Renvenia.IntegrationPlugIn
                 if (SystemInstances.Engine.Projects.PrimaryProject != null)
                 {
                     logString.AppendLine("Error: Close project failed -> return ERROR_PROJECTLOADED");
-                    msg.Result = new IntPtr(12);
+                    msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_PROJECTLOADED);
                     return;
                 }
 
@@ -227,7 +225,7 @@ namespace Renvenia.IntegrationPlugIn
                     if (stProjectArchive == null || stProjectArchive == string.Empty)
                     {
                         logString.AppendLine("Error: No project path specified to open -> return ERROR_INVALIDCOMMAND_PROJECTANDARCHIVEEMPTYORNULL");
-                        msg.Result = new IntPtr(15);
+                        msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_INVALIDCOMMAND_PROJECTANDARCHIVEEMPTYORNULL);
                         return;
                     }
                 }
@@ -238,7 +236,7 @@ namespace Renvenia.IntegrationPlugIn
                 if (stProject != null && stProject != string.Empty && stProjectArchive != null && stProjectArchive != string.Empty)
                 {
                     logString.AppendLine("Error: Project and project archive path specified. Only one of both is allowed. -> return ERROR_INVALIDCOMMAND_PROJECTANDARCHIVEGIVEN");
-                    msg.Result = new IntPtr(16);
+                    msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_INVALIDCOMMAND_PROJECTANDARCHIVEGIVEN);
                     return;
                 }
 
@@ -255,7 +253,7 @@ namespace Renvenia.IntegrationPlugIn
                 if (!System.IO.File.Exists(stProjectPath))
                 {
                     logString.AppendLine("Error: Invalid project path. File does not exist. -> return ERROR_INVALIDPROJECTPATH");
-                    msg.Result = new IntPtr(8);
+                    msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_INVALIDPROJECTPATH);
                     return;
                 }
 
@@ -264,7 +262,7 @@ namespace Renvenia.IntegrationPlugIn
                 if (stDeviceDesc != null && stDeviceDesc != string.Empty && !System.IO.File.Exists(stDeviceDesc))
                 {
                     logString.AppendLine("Error: Invalid device description path -> return ERROR_INVALIDDEVDESCPATH");
-                    msg.Result = new IntPtr(9);
+                    msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_INVALIDDEVDESCPATH);
                     return;
                 }
 
@@ -281,7 +279,7 @@ namespace Renvenia.IntegrationPlugIn
                             if (System.IO.Directory.CreateDirectory(stDestPath) == null)
                             {
                                 logString.AppendLine("Error: Invalid destination path. -> return ERROR_INVALIDDESTFOLDERPATH");
-                                msg.Result = new IntPtr(10);
+                                msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_INVALIDDESTFOLDERPATH);
                                 return;
                             }
                         }
@@ -289,7 +287,7 @@ namespace Renvenia.IntegrationPlugIn
                     catch
                     {
                         logString.AppendLine("Error: Invalid destination path. -> return ERROR_INVALIDDESTFOLDERPATH");
-                        msg.Result = new IntPtr(10);
+                        msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_INVALIDDESTFOLDERPATH);
                         return;
                     }
                 }
@@ -328,7 +326,7 @@ namespace Renvenia.IntegrationPlugIn
                     if (project == null)
                     {
                         logString.AppendLine("Error: Project archive could not be opened. (project == null) -> return ERROR_OPENARCHIVE");
-                        msg.Result = new IntPtr(3);
+                        msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_OPENARCHIVE);
                         return;
                     }
                 }
@@ -344,14 +342,14 @@ namespace Renvenia.IntegrationPlugIn
                     catch (Exception ex)
                     {
                         logString.AppendLine(string.Format("Error: Project could not be opened. ({0}) -> return ERROR_OPENPROJECT", ex.Message));
-                        msg.Result = new IntPtr(2);
+                        msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_OPENPROJECT);
                         return;
                     }
 
                     if (project == null)
                     {
                         logString.AppendLine("Error: Project could not be opened. (project == null) -> return ERROR_OPENPROJECT");
-                        msg.Result = new IntPtr(2);
+                        msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_OPENPROJECT);
                         return;
                     }
                 }
@@ -367,7 +365,7 @@ namespace Renvenia.IntegrationPlugIn
                     if (!System.IO.File.Exists(stDeviceDesc))
                     {
                         logString.AppendLine("Error: Invalid device description path -> return ERROR_INVALIDDEVDESCPATH");
-                        msg.Result = new IntPtr(9);
+                        msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_INVALIDDEVDESCPATH);
                         return;
                     }
 
@@ -377,14 +375,14 @@ namespace Renvenia.IntegrationPlugIn
                         if (_deviceId == null)
                         {
                             logString.AppendLine("Error: Device description could not be installed. (deviceId == null) -> return ERROR_INSTALLDEVDESC");
-                            msg.Result = new IntPtr(4);
+                            msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_INSTALLDEVDESC);
                             return;
                         }
                     }
                     catch (Exception ex)
                     {
                         logString.AppendLine(string.Format("Error: Device description could not be installed. ({0}) -> return ERROR_INSTALLDEVDESC", ex.Message));
-                        msg.Result = new IntPtr(4);
+                        msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_INSTALLDEVDESC);
                         return;
                     }
 
@@ -424,13 +422,13 @@ namespace Renvenia.IntegrationPlugIn
                                 continue;
                             }
                             // App name vor update ermitteln
-                            ITargetSettings _targetSettings = SystemInstances.TargetSettingsMgr.Settings.GetTargetSettingsById(_deviceId);
-                            if (_targetSettings != null)
+                            ITargetSettings targetSettings = SystemInstances.TargetSettingsMgr.Settings.GetTargetSettingsById(_deviceId);
+                            if (targetSettings != null)
                             {
                                 // The fixed application name is read from the target settings of
                                 // the new device before the update. An empty value skips the whole
                                 // rename step.
-                                _stFixedAppName = _targetSettings.GetStringValue("runtime_features\\fixed_app_name", string.Empty);
+                                _stFixedAppName = targetSettings.GetStringValue("runtime_features\\fixed_app_name", string.Empty);
 
                                 if (!String.IsNullOrEmpty(_stFixedAppName))
                                 {
@@ -510,7 +508,7 @@ namespace Renvenia.IntegrationPlugIn
                                             SystemInstances.ObjectMgr.ObjectRemoved -= new ObjectRemovedEventHandler(OnObjectRemoved);
 
                                             logString.AppendLine("Error: Update application name failed -> return ERROR_UPDATEAPPNAME");
-                                            msg.Result = new IntPtr(18);
+                                            msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_UPDATEAPPNAME);
                                             return;
                                         }
                                         finally
@@ -543,7 +541,7 @@ namespace Renvenia.IntegrationPlugIn
                                 SystemInstances.ObjectMgr.ObjectRemoved -= new ObjectRemovedEventHandler(OnObjectRemoved);
 
                                 logString.AppendLine("Error: Update device failed -> return ERROR_UPDATEDEVICE");
-                                msg.Result = new IntPtr(5);
+                                msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_UPDATEDEVICE);
                                 return;
                             }
                             _bInUpdateDevice = false;
@@ -644,7 +642,7 @@ namespace Renvenia.IntegrationPlugIn
                             SystemInstances.ObjectMgr.ObjectRemoved -= new ObjectRemovedEventHandler(OnObjectRemoved);
 
                             logString.AppendLine(string.Format("Error: Update device failed. ({0}) -> return ERROR_UPDATEDEVICE", ex.Message));
-                            msg.Result = new IntPtr(5);
+                            msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_UPDATEDEVICE);
                             return;
                         }
                     }
@@ -662,7 +660,7 @@ namespace Renvenia.IntegrationPlugIn
                     catch (Exception ex)
                     {
                         logString.AppendLine(string.Format("Error: Update device names failed. ({0}) -> return ERROR_UPDATEDEVICENAMES", ex.Message));
-                        msg.Result = new IntPtr(17);
+                        msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_UPDATEDEVICENAMES);
                         return;
                     }
 
@@ -674,7 +672,7 @@ namespace Renvenia.IntegrationPlugIn
                     catch (Exception ex)
                     {
                         logString.AppendLine(string.Format("Error: Update parameter descriptions failed. ({0}) -> return ERROR_UPDATEPARAMETERDESCRIPTIONS", ex.Message));
-                        msg.Result = new IntPtr(19);
+                        msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_UPDATEPARAMETERDESCRIPTIONS);
                         return;
                     }
                 }
@@ -697,7 +695,7 @@ namespace Renvenia.IntegrationPlugIn
                     catch
                     {
                         logString.AppendLine("Error: Project could not be saved -> return ERROR_SAVEPROJECT");
-                        msg.Result = new IntPtr(6);
+                        msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_SAVEPROJECT);
                         return;
                     }
                 }
@@ -710,12 +708,12 @@ namespace Renvenia.IntegrationPlugIn
                 SystemInstances.Engine.Projects.PrimaryProject.DirtyChanged += new ProjectChangedEventHandler(OnPrimaryProjectDirtyChanged);
 
                 logString.AppendLine("Success -> return NO_ERROR");
-                msg.Result = new IntPtr(1);
+                msg.Result = new IntPtr((int)CoDeSysErrorIds.NO_ERROR);
             }
             catch (Exception ex)
             {
                 logString.AppendLine("Error: Failed -> return ERROR_FAILED - " + ex.Message);
-                msg.Result = new IntPtr(11);
+                msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_FAILED);
             }
             finally
             {
@@ -735,9 +733,7 @@ namespace Renvenia.IntegrationPlugIn
             try
             {
                 // Extract string from message
-                CopyDataStruct st = new CopyDataStruct();
-                Type t = st.GetType();
-                st = (CopyDataStruct)msg.GetLParam(t);
+                CopyDataStruct st = (CopyDataStruct)msg.GetLParam(typeof(CopyDataStruct));
                 // cbData is a byte count of UTF-16 text, so 20 bytes give 10 characters. The
                 // command string is split at '|' into prefixed entries.
                 byte[] strbyte = new byte[st.cbData];
@@ -751,7 +747,7 @@ namespace Renvenia.IntegrationPlugIn
                 if (stCmd == null || stCmd == string.Empty)
                 {
                     logString.AppendLine("Error: CopyData is not valid -> return ERROR_INVALIDCOMMAND_STRINGEMPTY");
-                    msg.Result = new IntPtr(13);
+                    msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_INVALIDCOMMAND_STRINGEMPTY);
                     return;
                 }
 
@@ -759,7 +755,7 @@ namespace Renvenia.IntegrationPlugIn
                 if (astCommands.Length == 0)
                 {
                     logString.AppendLine("Error: Invalid CopyData length -> return ERROR_INVALIDCOMMAND_LENGTH");
-                    msg.Result = new IntPtr(14);
+                    msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_INVALIDCOMMAND_LENGTH);
                     return;
                 }
 
@@ -795,7 +791,7 @@ namespace Renvenia.IntegrationPlugIn
                 if (SystemInstances.Engine.Projects.PrimaryProject != null)
                 {
                     logString.AppendLine("Error: Close project failed -> return ERROR_PROJECTLOADED");
-                    msg.Result = new IntPtr(12);
+                    msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_PROJECTLOADED);
                     return;
                 }
 
@@ -807,7 +803,7 @@ namespace Renvenia.IntegrationPlugIn
                     if (stProjectArchive == null || stProjectArchive == string.Empty)
                     {
                         logString.AppendLine("Error: No project path specified to open -> return ERROR_INVALIDCOMMAND_PROJECTANDARCHIVEEMPTYORNULL");
-                        msg.Result = new IntPtr(15);
+                        msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_INVALIDCOMMAND_PROJECTANDARCHIVEEMPTYORNULL);
                         return;
                     }
                 }
@@ -818,7 +814,7 @@ namespace Renvenia.IntegrationPlugIn
                 if (stProject != null && stProject != string.Empty && stProjectArchive != null && stProjectArchive != string.Empty)
                 {
                     logString.AppendLine("Error: Project and project archive path specified. Only one of both is allowed. -> return ERROR_INVALIDCOMMAND_PROJECTANDARCHIVEGIVEN");
-                    msg.Result = new IntPtr(16);
+                    msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_INVALIDCOMMAND_PROJECTANDARCHIVEGIVEN);
                     return;
                 }
 
@@ -835,7 +831,7 @@ namespace Renvenia.IntegrationPlugIn
                 if (!System.IO.File.Exists(stProjectPath))
                 {
                     logString.AppendLine("Error: Invalid project path. File does not exist. -> return ERROR_INVALIDPROJECTPATH");
-                    msg.Result = new IntPtr(8);
+                    msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_INVALIDPROJECTPATH);
                     return;
                 }
 
@@ -844,7 +840,7 @@ namespace Renvenia.IntegrationPlugIn
                 if (stDeviceDesc != null && stDeviceDesc != string.Empty && !System.IO.File.Exists(stDeviceDesc))
                 {
                     logString.AppendLine("Error: Invalid device description path -> return ERROR_INVALIDDEVDESCPATH");
-                    msg.Result = new IntPtr(9);
+                    msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_INVALIDDEVDESCPATH);
                     return;
                 }
 
@@ -861,7 +857,7 @@ namespace Renvenia.IntegrationPlugIn
                             if (System.IO.Directory.CreateDirectory(stDestPath) == null)
                             {
                                 logString.AppendLine("Error: Invalid destination path. -> return ERROR_INVALIDDESTFOLDERPATH");
-                                msg.Result = new IntPtr(10);
+                                msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_INVALIDDESTFOLDERPATH);
                                 return;
                             }
                         }
@@ -869,7 +865,7 @@ namespace Renvenia.IntegrationPlugIn
                     catch
                     {
                         logString.AppendLine("Error: Invalid destination path. -> return ERROR_INVALIDDESTFOLDERPATH");
-                        msg.Result = new IntPtr(10);
+                        msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_INVALIDDESTFOLDERPATH);
                         return;
                     }
                 }
@@ -921,7 +917,7 @@ namespace Renvenia.IntegrationPlugIn
                     if (project == null)
                     {
                         logString.AppendLine("Error: Project archive could not be opened. (project == null) -> return ERROR_OPENARCHIVE");
-                        msg.Result = new IntPtr(3);
+                        msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_OPENARCHIVE);
                         return;
                     }
                 }
@@ -937,14 +933,14 @@ namespace Renvenia.IntegrationPlugIn
                     catch (Exception ex)
                     {
                         logString.AppendLine(string.Format("Error: Project could not be opened. ({0}) -> return ERROR_OPENPROJECT", ex.Message));
-                        msg.Result = new IntPtr(2);
+                        msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_OPENPROJECT);
                         return;
                     }
 
                     if (project == null)
                     {
                         logString.AppendLine("Error: Project could not be opened. (project == null) -> return ERROR_OPENPROJECT");
-                        msg.Result = new IntPtr(2);
+                        msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_OPENPROJECT);
                         return;
                     }
                 }
@@ -992,7 +988,7 @@ namespace Renvenia.IntegrationPlugIn
                     if (!System.IO.File.Exists(stDeviceDesc))
                     {
                         logString.AppendLine("Error: Invalid device description path -> return ERROR_INVALIDDEVDESCPATH");
-                        msg.Result = new IntPtr(9);
+                        msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_INVALIDDEVDESCPATH);
                         return;
                     }
 
@@ -1002,7 +998,7 @@ namespace Renvenia.IntegrationPlugIn
                         if (_deviceId == null)
                         {
                             logString.AppendLine("Error: Device description could not be installed. (deviceId == null) -> return ERROR_INSTALLDEVDESC");
-                            msg.Result = new IntPtr(4);
+                            msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_INSTALLDEVDESC);
                             return;
                         }
                         // wait one second for codesys
@@ -1020,7 +1016,7 @@ namespace Renvenia.IntegrationPlugIn
                     catch (Exception ex)
                     {
                         logString.AppendLine(string.Format("Error: Device description could not be installed. ({0}) -> return ERROR_INSTALLDEVDESC", ex.Message));
-                        msg.Result = new IntPtr(4);
+                        msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_INSTALLDEVDESC);
                         return;
                     }
 
@@ -1060,13 +1056,13 @@ namespace Renvenia.IntegrationPlugIn
                                 continue;
                             }
                             // App name vor update ermitteln
-                            ITargetSettings _targetSettings = SystemInstances.TargetSettingsMgr.Settings.GetTargetSettingsById(_deviceId);
-                            if (_targetSettings != null)
+                            ITargetSettings targetSettings = SystemInstances.TargetSettingsMgr.Settings.GetTargetSettingsById(_deviceId);
+                            if (targetSettings != null)
                             {
                                 // The fixed application name is read from the target settings of
                                 // the new device before the update. An empty value skips the whole
                                 // rename step.
-                                _stFixedAppName = _targetSettings.GetStringValue("runtime_features\\fixed_app_name", string.Empty);
+                                _stFixedAppName = targetSettings.GetStringValue("runtime_features\\fixed_app_name", string.Empty);
 
                                 if (!String.IsNullOrEmpty(_stFixedAppName))
                                 {
@@ -1146,7 +1142,7 @@ namespace Renvenia.IntegrationPlugIn
                                             SystemInstances.ObjectMgr.ObjectRemoved -= new ObjectRemovedEventHandler(OnObjectRemoved);
 
                                             logString.AppendLine("Error: Update application name failed -> return ERROR_UPDATEAPPNAME");
-                                            msg.Result = new IntPtr(18);
+                                            msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_UPDATEAPPNAME);
                                             return;
                                         }
                                         finally
@@ -1179,7 +1175,7 @@ namespace Renvenia.IntegrationPlugIn
                                 SystemInstances.ObjectMgr.ObjectRemoved -= new ObjectRemovedEventHandler(OnObjectRemoved);
 
                                 logString.AppendLine("Error: Update device failed -> return ERROR_UPDATEDEVICE");
-                                msg.Result = new IntPtr(5);
+                                msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_UPDATEDEVICE);
                                 return;
                             }
                             _bInUpdateDevice = false;
@@ -1280,7 +1276,7 @@ namespace Renvenia.IntegrationPlugIn
                             SystemInstances.ObjectMgr.ObjectRemoved -= new ObjectRemovedEventHandler(OnObjectRemoved);
 
                             logString.AppendLine(string.Format("Error: Update device failed. ({0}) -> return ERROR_UPDATEDEVICE", ex.Message));
-                            msg.Result = new IntPtr(5);
+                            msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_UPDATEDEVICE);
                             return;
                         }
                     }
@@ -1298,7 +1294,7 @@ namespace Renvenia.IntegrationPlugIn
                     catch (Exception ex)
                     {
                         logString.AppendLine(string.Format("Error: Update device names failed. ({0}) -> return ERROR_UPDATEDEVICENAMES", ex.Message));
-                        msg.Result = new IntPtr(17);
+                        msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_UPDATEDEVICENAMES);
                         return;
                     }
 
@@ -1310,7 +1306,7 @@ namespace Renvenia.IntegrationPlugIn
                     catch (Exception ex)
                     {
                         logString.AppendLine(string.Format("Error: Update parameter descriptions failed. ({0}) -> return ERROR_UPDATEPARAMETERDESCRIPTIONS", ex.Message));
-                        msg.Result = new IntPtr(19);
+                        msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_UPDATEPARAMETERDESCRIPTIONS);
                         return;
                     }
                 }
@@ -1333,7 +1329,7 @@ namespace Renvenia.IntegrationPlugIn
                     catch
                     {
                         logString.AppendLine("Error: Project could not be saved -> return ERROR_SAVEPROJECT");
-                        msg.Result = new IntPtr(6);
+                        msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_SAVEPROJECT);
                         return;
                     }
                 }
@@ -1348,7 +1344,7 @@ namespace Renvenia.IntegrationPlugIn
                 logString.AppendLine("Success -> return NO_ERROR");
                 // The result is set before the library loading below. An exception there
                 // overwrites it with ERROR_FAILED (11).
-                msg.Result = new IntPtr(1);
+                msg.Result = new IntPtr((int)CoDeSysErrorIds.NO_ERROR);
 
                 if (this._activeVersion < new System.Version(3, 5, 14, 0))
                 {
@@ -1390,7 +1386,7 @@ namespace Renvenia.IntegrationPlugIn
             catch (Exception ex)
             {
                 logString.AppendLine("Error: Failed -> return ERROR_FAILED - " + ex.Message);
-                msg.Result = new IntPtr(11);
+                msg.Result = new IntPtr((int)CoDeSysErrorIds.ERROR_FAILED);
             }
             finally
             {
@@ -1476,10 +1472,10 @@ namespace Renvenia.IntegrationPlugIn
                 // Because it is not called, the command that opens "Export project as ..." window is also not called, but the window should appear,
                 // because the save command "think" the project is new.
 
-                s_closeTimer = new Timer();
-                s_closeTimer.Interval = 1000;
-                s_closeTimer.Tick += new EventHandler(OnTimerElapsed);
-                s_closeTimer.Start();
+                _closeTimer = new Timer();
+                _closeTimer.Interval = 1000;
+                _closeTimer.Tick += new EventHandler(OnTimerElapsed);
+                _closeTimer.Start();
             }
             else
             {
@@ -1511,9 +1507,9 @@ namespace Renvenia.IntegrationPlugIn
             _bInTimerElapsed = true;
             try
             {
-                s_closeTimer.Stop();
-                s_closeTimer.Tick -= new EventHandler(OnTimerElapsed);
-                s_closeTimer = null;
+                _closeTimer.Stop();
+                _closeTimer.Tick -= new EventHandler(OnTimerElapsed);
+                _closeTimer = null;
 
                 // Close project
                 SystemInstances.Engine.CommandManager.ExecuteCommand(Common.GUID_FILESAVECOMMAND, new string[0]);
@@ -1678,8 +1674,7 @@ namespace Renvenia.IntegrationPlugIn
             }
 
             int remainingObjCount;
-            bool bIsLoaded = SystemInstances.ObjectMgr.IsLoadProjectFinished(proj.Handle, out remainingObjCount);
-            return bIsLoaded;
+            return SystemInstances.ObjectMgr.IsLoadProjectFinished(proj.Handle, out remainingObjCount);
         }
 
         private static void EnsureAllProjectsLoaded()
@@ -1719,11 +1714,11 @@ namespace Renvenia.IntegrationPlugIn
 
                 // Every open project providing a language model is queued after each load, so
                 // projects referenced by newly loaded ones are loaded as well.
-                foreach (IProject structuredView in SystemInstances.Engine.Projects.Projects)
+                foreach (IProject openProject in SystemInstances.Engine.Projects.Projects)
                 {
-                    if (structuredView.HasAttribute(ProjectAttributes.ProvidesLanguageModel) && !loadedProjects.ContainsKey(structuredView.Handle))
+                    if (openProject.HasAttribute(ProjectAttributes.ProvidesLanguageModel) && !loadedProjects.ContainsKey(openProject.Handle))
                     {
-                        loadedProjects[structuredView.Handle] = false;
+                        loadedProjects[openProject.Handle] = false;
                     }
                 }
             }
