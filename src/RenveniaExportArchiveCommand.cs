@@ -452,10 +452,10 @@ namespace Renvenia.IntegrationPlugIn
 				Guid guidManagerObj = GetVisualManagerObjectFromApplication(project.Handle, guidAppl);
 				if (guidManagerObj != Guid.Empty)
 				{
-					IMetaObject objStubManger = ObjectMgr.GetObjectToRead(project.Handle, guidManagerObj);
-					if (objStubManger != null && objStubManger.Object is IVisualManagerObject4)
+					IMetaObject visualManager = ObjectMgr.GetObjectToRead(project.Handle, guidManagerObj);
+					if (visualManager != null && visualManager.Object is IVisualManagerObject4)
 					{
-                        ((IVisualManagerObject4)objStubManger.Object).CreateVisualizationFiles(stDestinationFolder, true);
+                        ((IVisualManagerObject4)visualManager.Object).CreateVisualizationFiles(stDestinationFolder, true);
 					}
 				}
 			}
@@ -555,17 +555,17 @@ namespace Renvenia.IntegrationPlugIn
 					IProject project = Engine.Projects.PrimaryProject;
 					if (project != null)
 					{
-						IMetaObject objStub = ObjectMgr.GetObjectToRead(project.Handle, guid);
-						IOnlineApplicationObject onlineApp = objStub.Object as IOnlineApplicationObject;
-						IOnlineApplicationObject2 with2 = onlineApp as IOnlineApplicationObject2;
+						IMetaObject applicationObject = ObjectMgr.GetObjectToRead(project.Handle, guid);
+						IOnlineApplicationObject onlineApp = applicationObject.Object as IOnlineApplicationObject;
+						IOnlineApplicationObject2 onlineApp2 = onlineApp as IOnlineApplicationObject2;
 
-						if (with2 == null)
+						if (onlineApp2 == null)
 						{
 							return onlineApp.Name;
 						}
 						else
 						{
-							return with2.ApplicationName;
+							return onlineApp2.ApplicationName;
 						}
 					}
 				}
@@ -583,7 +583,7 @@ namespace Renvenia.IntegrationPlugIn
         /// </summary>
         private static IList<IOnlineApplicationObject> GetChildApplicationObjects(Guid appObjectGuid)
 		{
-            List<IOnlineApplicationObject> childAppObjGuids = new List<IOnlineApplicationObject>();
+            List<IOnlineApplicationObject> childAppObjects = new List<IOnlineApplicationObject>();
 			try
 			{
 				foreach (Guid guidObject in ObjectMgr.GetAllObjects(Engine.Projects.PrimaryProject.Handle))
@@ -591,19 +591,19 @@ namespace Renvenia.IntegrationPlugIn
 					IMetaObjectStub objectStub = ObjectMgr.GetMetaObjectStub(Engine.Projects.PrimaryProject.Handle, guidObject);
 					if (typeof(IOnlineApplicationObject).IsAssignableFrom(objectStub.ObjectType))
 					{
-						IMetaObject idevice = ObjectMgr.GetObjectToRead(Engine.Projects.PrimaryProject.Handle, guidObject);
-						IOnlineApplicationObject onlineApp = idevice.Object as IOnlineApplicationObject;
+						IMetaObject applicationObject = ObjectMgr.GetObjectToRead(Engine.Projects.PrimaryProject.Handle, guidObject);
+						IOnlineApplicationObject onlineApp = applicationObject.Object as IOnlineApplicationObject;
 						if (onlineApp.ParentApplicationGuid == appObjectGuid)
 						{
-							childAppObjGuids.Add(onlineApp);
+							childAppObjects.Add(onlineApp);
 						}
 					}
 				}
-				return childAppObjGuids;
+				return childAppObjects;
 			}
 			catch
 			{
-				return childAppObjGuids;
+				return childAppObjects;
 			}
 		}
 		#endregion
