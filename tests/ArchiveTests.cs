@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Renvenia.IntegrationPlugIn.Tests
 {
-    /// <summary>J5 and J3: the export command, and opening the archives it makes, in the test's own host.</summary>
+    /// <summary>The export command, and opening the archives it makes, in the test's own host.</summary>
     public class ArchiveTests
     {
         private const string MORE = @"

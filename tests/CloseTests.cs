@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Renvenia.IntegrationPlugIn.Tests
 {
-    /// <summary>J6 and J7: exporting when the scripted project closes or the host exits, and the host hooks.</summary>
+    /// <summary>Exporting when the scripted project closes or the host exits, and the host hooks.</summary>
     public class CloseTests
     {
         [Theory]

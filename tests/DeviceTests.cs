@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Renvenia.IntegrationPlugIn.Tests
 {
-    /// <summary>J4: updating the device by WM_COPYDATA, and the find and replace that renames its application.</summary>
+    /// <summary>Updating the device by WM_COPYDATA, and the find and replace that renames its application.</summary>
     public class DeviceTests
     {
         private const string MORE = @"

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Renvenia.IntegrationPlugIn.Tests
 {
-    /// <summary>J1 and J2: the plug-in's start, and opening projects by WM_COPYDATA, through the example.</summary>
+    /// <summary>The plug-in's start, and opening projects by WM_COPYDATA, through the example.</summary>
     public class OpenProjectTests
     {
         [Fact]
